@@ -55,12 +55,12 @@ Step("Resin x4 dropped 2 m away, pulled in by the magnet", resin);
 
 Frames(1, KeyCode.F8);
 ItemDrop twig = Drop("Wood", 2, 0f, 0.1f);
-ItemDrop[] flint = { Drop("Flint", 2, 1f, 1f), Drop("Flint", 3, 1.2f, 1f), Drop("Flint", 4, 1f, 1.2f) };
+ItemDrop[] ground = { Drop("Flint", 2, 1f, 1f), Drop("Flint", 3, 1.2f, 1f), Drop("Flint", 4, 1f, 1.2f), twig };
 Frames(10);
-Step("F8 pressed: pickup off; Wood x2 in reach stays, three Flint drops lying close merge", flint.Append(twig).ToArray());
+Step("F8 pressed: pickup off; Wood x2 in reach stays, three Flint drops lying close merge", ground);
 
 Frames(40, KeyCode.F8);
-Step("F8 pressed again: pickup on", flint.Append(twig).ToArray());
+Step("F8 pressed again: pickup on", ground);
 
 ItemDrop handWood = Drop("Wood", 3, 1f, 0f);
 player.Pickup(handWood.gameObject);

@@ -121,13 +121,14 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight(-1));
+    private IEnumerable<ItemDrop.ItemData> SameName(ItemDrop.ItemData item) => m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name);
 
     // Room in same-name stacks below their max plus the empty slots.
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack < 0) stack = item.m_stack;
         int max = item.m_shared.m_maxStackSize;
-        int room = m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name).Sum(i => Math.Max(0, max - i.m_stack));
+        int room = SameName(item).Sum(i => Math.Max(0, max - i.m_stack));
         return room + (m_slots - m_inventory.Count) * max >= stack;
     }
 
@@ -137,7 +138,7 @@ public class Inventory
     {
         if (item.m_stack <= 0 || !CanAddItem(item, -1)) return false;
         int max = item.m_shared.m_maxStackSize;
-        foreach (ItemDrop.ItemData slot in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name))
+        foreach (ItemDrop.ItemData slot in SameName(item))
         {
             int move = Math.Min(item.m_stack, Math.Max(0, max - slot.m_stack));
             slot.m_stack += move;
