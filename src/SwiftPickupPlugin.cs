@@ -54,6 +54,8 @@ namespace SwiftPickup
         private static float _nextScan;
         private static bool _handMultiplyPending;
         private static int _handMultiplyTarget;
+        private static ItemDrop.ItemData _handMultiplyItem;
+        private static int _handMultiplyOriginal;
         private static FieldInfo _znetInstances; // ZNetScene.m_instances (disconnect teardown guard)
 
         private struct Candidate
@@ -665,6 +667,8 @@ namespace SwiftPickup
 
                     // This pending target is consumed by the next Inventory.AddItem call.
                     _handMultiplyTarget = target;
+                    _handMultiplyItem = data;
+                    _handMultiplyOriginal = original;
                     _handMultiplyPending = true;
                 }
                 catch (Exception e)
@@ -677,7 +681,11 @@ namespace SwiftPickup
             private static void Postfix()
             {
                 // Clears the flag after Pickup returns, so a later unrelated AddItem is not
-                // multiplied.
+                // multiplied. Still set means the game refused the pickup: restore the stack.
+                if (_handMultiplyPending)
+                {
+                    _handMultiplyItem.m_stack = _handMultiplyOriginal;
+                }
                 _handMultiplyPending = false;
             }
         }

@@ -20,12 +20,12 @@ public class Humanoid : MonoBehaviour
 
     public void ShowPickupMessage(ItemDrop.ItemData item, int amount) => Message(MessageHud.MessageType.TopLeft, $"+{item.m_shared.m_name} x{amount}");
 
-    // The game's hand pickup of an item drop.
+    // The game's hand pickup of an item drop; a drop this client doesn't own is refused.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(GameObject go)
     {
         ItemDrop drop = go.GetComponent<ItemDrop>();
-        if (drop == null) return false;
+        if (drop == null || !drop.CanPickup()) return false;
         drop.Load();
         ItemDrop.ItemData item = drop.m_itemData;
         int stack = item.m_stack;

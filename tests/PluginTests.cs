@@ -152,6 +152,10 @@ public class PluginTests : IDisposable
         Assert.Equal(15, Held("Wood"));
         _player.GetInventory().AddItem(new ItemDrop.ItemData { m_shared = drop.m_itemData.m_shared, m_stack = 2 });
         Assert.Equal(17, Held("Wood"));
+        ItemDrop other = Drop("Bone", 2, 1f);
+        other.GetComponent<ZNetView>().GetZDO().m_owner = 2;
+        Assert.False(_player.Pickup(other.gameObject));
+        Assert.Equal(2, other.m_itemData.m_stack);
     }
 
     [Fact]
