@@ -525,7 +525,7 @@ namespace SwiftPickup
 
             if (_showPickupMessages.Value)
             {
-                player.ShowPickupMessage(data, requestedStack - data.m_stack);
+                player.ShowPickupMessage(data, requestedStack);
             }
 
             return true;
