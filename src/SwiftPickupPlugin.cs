@@ -306,7 +306,7 @@ namespace SwiftPickup
             // At most one magnet pickup per frame. Once it is used, other close items stay in the
             // list for the next frame. While it is unused, a close item whose pickup fails is
             // dropped from the list, and a later scan can add it again.
-            int pickedThisFrame = 1;
+            int pickupsLeftThisFrame = 1;
             // Walking backward keeps RemoveAt from skipping the next entry.
             for (int i = MagnetItems.Count - 1; i >= 0; i--)
             {
@@ -327,12 +327,12 @@ namespace SwiftPickup
 
                 if (dist < 0.3f)
                 {
-                    if (pickedThisFrame > 0 && inventory != null && PickupOne(player, inventory, drop))
+                    if (pickupsLeftThisFrame > 0 && inventory != null && PickupOne(player, inventory, drop))
                     {
-                        pickedThisFrame--;
+                        pickupsLeftThisFrame--;
                         MagnetItems.RemoveAt(i);
                     }
-                    else if (pickedThisFrame > 0)
+                    else if (pickupsLeftThisFrame > 0)
                     {
                         MagnetItems.RemoveAt(i);
                     }
