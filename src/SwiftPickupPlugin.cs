@@ -511,10 +511,9 @@ namespace SwiftPickup
             {
                 try
                 {
-                    Humanoid humanoid = player;
-                    if (humanoid != null && humanoid.m_pickupEffects != null)
+                    if (player != null && player.m_pickupEffects != null)
                     {
-                        humanoid.m_pickupEffects.Create(player.transform.position, Quaternion.identity, null, 1f, -1, player.GetZDOID());
+                        player.m_pickupEffects.Create(player.transform.position, Quaternion.identity, null, 1f, -1, player.GetZDOID());
                     }
                 }
                 catch (Exception e)
